@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -160,6 +161,57 @@ namespace DomainUploadService.Tests
                 Assert.Equal("", untrusted.Received(1, 1));
             }
             Assert.Contains("Server Error:", File.ReadAllText(LogFile(Bin)));
+        }
+
+        [Fact]
+        public void ServiceStartedUnderMonoServiceUploadsTheExampleSitesAndStops()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            foreach (string file in new[] { Bin + "DomainUploadService.exe", Bin + "Microsoft.Web.Administration.dll", "/usr/lib/mono/4.5/mono-service.exe" })
+            {
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            }
+            var info = new ProcessStartInfo("mono", "mono-service.exe -l:service.lock DomainUploadService.exe") { UseShellExecute = false, WorkingDirectory = dir };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["IIS_APPLICATIONHOST_CONFIG"] = Path.Combine(Stubs, "applicationHost.config");
+
+            using (var receiver = new Peer(Path.Combine(Stubs, "receiver"), "{0}"))
+            {
+                File.WriteAllText(Path.Combine(dir, "DomainService.config"), Config(receiver.Port));
+                using (Process service = Process.Start(info))
+                {
+                    Assert.Equal("<ip><domain port=\"80\">www.example.com</domain><domain port=\"8080\">example.com</domain>"
+                        + "<domain port=\"80\">shop.example.org</domain></ip>", receiver.Received(1, 20));
+                    Assert.StartsWith("DomainUploadService start...", File.ReadAllText(LogFile(dir)));
+
+                    Process.Start("kill", File.ReadAllText(Path.Combine(dir, "service.lock"))).WaitForExit();
+                    Assert.True(service.WaitForExit(10000));
+                }
+            }
+        }
+
+        [Fact]
+        public void InstallutilInstallsDServiceStartedAutomaticallyAsLocalSystem()
+        {
+            foreach (string option in new[] { "", "/u " })
+            {
+                var info = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/installutil.exe " + option + "DomainUploadService.exe")
+                {
+                    UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Bin,
+                };
+                using (Process installutil = Process.Start(info))
+                {
+                    Assert.Contains(option == "" ? "OnCommitted" : "OnAfterUninstall", installutil.StandardOutput.ReadToEnd());
+                    installutil.WaitForExit();
+                    Assert.Equal(0, installutil.ExitCode);
+                }
+            }
+
+            var installers = new ProjectInstaller().Installers;
+            Assert.Equal(ServiceAccount.LocalSystem, installers.OfType<ServiceProcessInstaller>().Single().Account);
+            var service = installers.OfType<ServiceInstaller>().Single();
+            Assert.Equal("DService", service.ServiceName);
+            Assert.Equal(ServiceStartMode.Automatic, service.StartType);
         }
     }
 }
