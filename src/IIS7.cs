@@ -66,10 +66,9 @@ namespace DomainUploadService
                         {
                             continue;
                         }
-                        else
+                        else if (!domainDict.ContainsKey(domain))
                         {
-                            // Add throws on a host name seen before in any site, which ends the
-                            // whole scan.
+                            // A host name seen before, in any site, keeps its first port.
                             domainDict.Add(domain, port);
                         }
                     }

@@ -107,7 +107,7 @@ namespace DomainUploadService.Tests
         [Fact]
         public void GetDomainListMapsStartedSitesHostNamesToTheirPorts()
         {
-            WriteSites(Site(true, new[] { "*:80:www.a.com", "*:80:", "*::noport.a.com", "*:80", "*:8080:b.a.com" })
+            WriteSites(Site(true, new[] { "*:80:www.a.com", "*:443:www.a.com", "*:80:", "*::noport.a.com", "*:80", "*:8080:b.a.com" })
                 + Site(false, new[] { "*:80:stopped.a.com" }));
             Dictionary<string, string> domains = null;
 
