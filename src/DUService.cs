@@ -57,12 +57,12 @@ namespace DomainUploadService
 
         public void ServiceRun(object state)
         {
-
+            SslClient client = null;
             try
             {
                 // The connection is opened before IIS is read, so an unreachable server ends the
                 // run without scanning.
-                SslClient client = new SslClient(Config_vh.RemoteServer.Host, Config_vh.RemoteServer.Port);
+                client = new SslClient(Config_vh.RemoteServer.Host, Config_vh.RemoteServer.Port);
                 if (client == null)
                 {
                     Log.WriteLog("Failed to create connection client!");
@@ -75,7 +75,7 @@ namespace DomainUploadService
 
                 if (domainDict.Count == 0)
                 {
-                    // With no domains the run returns without closing the client.
+                    client.Close();
                     return;
                 }
                 
@@ -129,9 +129,12 @@ namespace DomainUploadService
             }
             catch (System.Exception e)
             {
-                // Only the message is logged, and the client is not closed when an exception ends
-                // the run.
+                // Only the message is logged; a client already made is closed.
                 Log.WriteLog("Server Error:" + e.Message);
+                if (client != null)
+                {
+                    client.Close();
+                }
             }
         }
     }
