@@ -72,6 +72,7 @@ namespace DomainUploadService
                 Dictionary<string,string> domainDict = new Dictionary<string,string>();
                 
                 IISv7.getDomainList(ref domainDict);
+                IISv7.SerManager.Dispose();
 
                 if (domainDict.Count == 0)
                 {

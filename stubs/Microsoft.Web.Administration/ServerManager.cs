@@ -1,5 +1,5 @@
 // Stand-in for IIS's management API (Microsoft.Web.Administration), which only works against a
-// running IIS. It holds just the members that src/IIS7.cs calls, and reads the sites from an
+// running IIS. It holds just the members that src/IIS7.cs and src/DUService.cs call, and reads the sites from an
 // applicationHost.config file in IIS's own format, at the path that the environment variable
 // IIS_APPLICATIONHOST_CONFIG names. A site whose serverAutoStart is "false" is Stopped.
 using System;
@@ -10,7 +10,7 @@ namespace Microsoft.Web.Administration
 {
     public enum ObjectState { Started, Stopped }
 
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         public List<Site> Sites { get; } = new List<Site>();
 
@@ -22,6 +22,11 @@ namespace Microsoft.Web.Administration
             {
                 Sites.Add(new Site(site));
             }
+        }
+
+        // IIS's ServerManager releases its handles here; this one holds none.
+        public void Dispose()
+        {
         }
     }
 
