@@ -1,7 +1,7 @@
 // Stand-in for IIS's management API (Microsoft.Web.Administration), which only works against a
-// running IIS. It holds just the members that src/IIS7.cs and src/DUService.cs call, and reads the sites from an
-// applicationHost.config file in IIS's own format, at the path that the environment variable
-// IIS_APPLICATIONHOST_CONFIG names. A site whose serverAutoStart is "false" is Stopped.
+// running IIS. It holds just the members that src/IIS7.cs and src/DUService.cs call, and reads the
+// sites from an applicationHost.config file in IIS's own format, at the path that the environment
+// variable IIS_APPLICATIONHOST_CONFIG names. A site whose serverAutoStart is "false" is Stopped.
 using System;
 using System.Collections.Generic;
 using System.Xml;
