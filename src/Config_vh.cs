@@ -7,12 +7,12 @@ namespace DomainUploadService
 {
     class Config_vh
     {
-        private static readonly string FILENMAE;
+        private static readonly string FILENAME;
         private static ServerConfig _serverConfig;
 
         static Config_vh()
         {
-            FILENMAE = Application.StartupPath + "\\DomainService.config";
+            FILENAME = Application.StartupPath + "\\DomainService.config";
             _serverConfig = null;
             // A missing or malformed file throws here, inside the static constructor, so every
             // later use of Config_vh throws TypeInitializationException.
@@ -34,9 +34,9 @@ namespace DomainUploadService
         {
             XmlDocument doc = new XmlDocument();
             XmlNode rootNode = null;
-            if (File.Exists(FILENMAE))
+            if (File.Exists(FILENAME))
             {
-                doc.Load(FILENMAE);
+                doc.Load(FILENAME);
                 rootNode = doc.DocumentElement;
                 // A missing ServerConfig element gives a null node, which the ServerConfig
                 // constructor turns into an exception.
@@ -44,7 +44,7 @@ namespace DomainUploadService
             }
             else
             {
-                throw new ArgumentException("System Config File Is Non-exsisted! " + FILENMAE);
+                throw new ArgumentException("System Config File Is Non-exsisted! " + FILENAME);
             }
         }
 
