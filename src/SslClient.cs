@@ -78,11 +78,10 @@ namespace DomainUploadService
               	object sender,
               	X509Certificate certificate,
               	X509Chain chain,
-              	SslPolicyErrors SslPolicyErrors)
+              	SslPolicyErrors sslPolicyErrors)
         {
             // 仅接受通过系统默认验证的证书
-            bool ret = SslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
-            return ret;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
     }
 }
