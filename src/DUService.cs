@@ -88,11 +88,11 @@ namespace DomainUploadService
 		// one of 10.
 		int pageSize = 70;
 		int cnt = 0;
-                foreach(KeyValuePair<string,string> vip in domainDict)
+                foreach(KeyValuePair<string,string> domain in domainDict)
                 {
                     XmlElement domainNode = doc.CreateElement("domain");
-                    domainNode.InnerText = vip.Key;
-                    domainNode.SetAttribute("port", vip.Value);
+                    domainNode.InnerText = domain.Key;
+                    domainNode.SetAttribute("port", domain.Value);
                     ipNode.AppendChild(domainNode);
 		    if(++cnt >= pageSize){
                         StringWriter result = new EncodingStringWriter(Encoding.UTF8);
@@ -101,10 +101,9 @@ namespace DomainUploadService
                         // below empties both, so the next batch reuses them.
                         doc.AppendChild(ipNode);
                         doc.WriteTo(xTw);
-			string msg1 = result.ToString();
 
                         // Send's error text is ignored, so a failed batch is not retried.
-                        client.Send(msg1);
+                        client.Send(result.ToString());
  			cnt = 0;
 			
 			ipNode.RemoveAll();
@@ -119,9 +118,8 @@ namespace DomainUploadService
                     XmlTextWriter xTw = new XmlTextWriter(result);
                     doc.AppendChild(ipNode);
                     doc.WriteTo(xTw);
-                    string msg = result.ToString();
 
-                    client.Send(msg);
+                    client.Send(result.ToString());
                     client.Close();
                 }
 
