@@ -33,14 +33,12 @@ namespace DomainUploadService
         public static void LoadConfig()
         {
             XmlDocument doc = new XmlDocument();
-            XmlNode rootNode = null;
             if (File.Exists(FILENAME))
             {
                 doc.Load(FILENAME);
-                rootNode = doc.DocumentElement;
                 // A missing ServerConfig element gives a null node, which the ServerConfig
                 // constructor turns into an exception.
-                _serverConfig = new ServerConfig(rootNode.SelectSingleNode("./ServerConfig"));             
+                _serverConfig = new ServerConfig(doc.DocumentElement.SelectSingleNode("./ServerConfig"));             
             }
             else
             {
