@@ -76,7 +76,6 @@ namespace DomainUploadService
 
                 if (domainDict.Count == 0)
                 {
-                    client.Close();
                     return;
                 }
                 
@@ -120,7 +119,6 @@ namespace DomainUploadService
                     doc.WriteTo(xTw);
 
                     client.Send(result.ToString());
-                    client.Close();
                 }
 
                 
@@ -128,8 +126,12 @@ namespace DomainUploadService
             }
             catch (System.Exception e)
             {
-                // Only the message is logged; a client already made is closed.
+                // Only the message is logged.
                 Log.WriteLog("Server Error:" + e.Message);
+            }
+            finally
+            {
+                // However the run ends, a client already made is closed.
                 if (client != null)
                 {
                     client.Close();
